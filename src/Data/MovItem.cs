@@ -14,12 +14,14 @@ namespace AnTakeOffData
 
         public MovItem()
         {
+            Name = "";
             Measures = new List<MisItem>();
             Vars = new List<VarItem>();
         }
         public MovItem(int nID) 
         { 
             ID = nID;
+            Name = "";
             Measures = new List<MisItem>();
             Vars = new List<VarItem>();
         }

@@ -263,6 +263,19 @@ namespace AnTakeOffData.Tests
         }
 
         [Fact]
+        public void TechniquesFromNamedLines()
+        {
+            WbsManager cWbsMng = NewPrj(out TarVoice cWall, out TarVoice cPaint);
+            Measure(cWbsMng, cWall, "2");
+            MisItem cMis = Measure(cWbsMng, cPaint, "3");
+            cMis.MovItem.Name = "@TEC001";
+            cWbsMng.TechniquesProcess();
+            TechniqueItem cTec = Assert.IsType<TechniqueFacadeFE>(cWbsMng.TechniqueItems.Single());
+            Assert.Same(cMis.MovItem, cTec.Mov);
+            Assert.Equal("TEC001", cTec.Code());
+        }
+
+        [Fact]
         public void EntityLinksAndReactors()
         {
             WbsManager cWbsMng = NewPrj(out TarVoice cWall, out _);
