@@ -202,6 +202,8 @@ namespace AnTakeOffData
                     }
 
                     WbsItems.Add(wbs);
+                    foreach (MovItem mov in wbs.MovItems)
+                        mov.EdpVoice = AddEDP(mov.EdpVoice);
 
                     wbs.Reframe(nCurHandle);
                 }
@@ -231,6 +233,7 @@ namespace AnTakeOffData
                     foreach (MovItem mov in wbs.MovItems)
                     {
                         mov.Wbs = cCurWbs;
+                        mov.EdpVoice = AddEDP(mov.EdpVoice);
                         cCurWbs.MovItems.Add(mov);
                         cModuleItem.MovItems.Add(mov);
                     }

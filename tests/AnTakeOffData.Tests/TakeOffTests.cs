@@ -262,6 +262,40 @@ namespace AnTakeOffData.Tests
             Assert.Equal(175, cLoaded.EDPItems.First().Importo);
         }
 
+        static WbsManager PricedPrj()
+        {
+            WbsManager cWbsMng = NewPrj(out TarVoice cWall, out TarVoice cPaint);
+            Measure(cWbsMng, cWall, "2", "9");
+            Measure(cWbsMng, cPaint, "15");
+            return cWbsMng;
+        }
+
+        [Fact]
+        public void MergeSharesVoicesByCode()
+        {
+            WbsManager cWbsMng = PricedPrj();
+            WbsItem cLot = cWbsMng.AddWbs(cWbsMng.CurWbs, "Lotto 2");
+            WbsManager cOther = PricedPrj();
+            WbsItem cOtherRoot = cOther.WbsItems[0];
+            Assert.True(cWbsMng.Merge(cLot, cOther));
+            Assert.Equal(cLot.ID, cOtherRoot.ParentID);
+            Assert.Equal(cWbsMng.WbsItems.Count, cWbsMng.WbsItems.Select(o => o.ID).Distinct().Count());
+            Assert.Equal(540, cWbsMng.Calc());
+            Assert.Equal(540, cWbsMng.EDPItems.Sum(o => o.Importo));
+            cWbsMng.Calc(cWbsMng.GetEDP("A.01"), out double dQta, out _);
+            Assert.Equal(36, dQta);
+            Assert.Equal(2, cWbsMng.EDP.Count);
+
+            WbsManager cModMng = PricedPrj();
+            Assert.True(cModMng.MergeModule("Modulo A", cModMng.CurWbs, PricedPrj()));
+            ModuleItem cModule = cModMng.CurWbs.GetModule("Modulo A");
+            Assert.Equal(2, cModule.MovItems.Count);
+            Assert.All(cModule.MovItems, o => Assert.Same(cModMng.CurWbs, o.Wbs));
+            Assert.Equal(540, cModMng.Calc());
+            Assert.Equal(540, cModMng.EDPItems.Sum(o => o.Importo));
+            Assert.Equal(2, cModMng.EDP.Count);
+        }
+
         [Fact]
         public void TechniquesFromNamedLines()
         {
