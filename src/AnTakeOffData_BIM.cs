@@ -554,7 +554,7 @@ namespace AnTakeOffData
                 {
                     s = s.Substring(0, 200);
                     int at = s.LastIndexOf(' ');
-                    string str_ = Descr.Substring(i - 131, 130);
+                    string str_ = Descr.Substring(i - 130, 130);
                     int at_ = str_.IndexOf(' ');
                     str_ = str_.Substring(at_ + 1);
                     return s.Substring(0, at) + " ... " + str_;

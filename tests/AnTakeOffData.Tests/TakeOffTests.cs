@@ -73,6 +73,25 @@ namespace AnTakeOffData.Tests
         }
 
         [Fact]
+        public void PriceListVoices()
+        {
+            WbsManager cWbsMng = NewPrj(out TarVoice cWall, out _);
+            Assert.Same(cWall, cWbsMng.AddEDP(new TarVoice { Code = "A.01", Price = 99 }));
+            Assert.Equal(2, cWbsMng.EDP.Count);
+            Assert.Same(cWall, cWbsMng.GetEDP("A.01"));
+            Assert.Null(cWbsMng.GetEDP("Z.99"));
+
+            string csDescr = "Inizio " + string.Concat(Enumerable.Repeat("muratura in blocchi ", 40)) + "fine.";
+            string csRid = new TarVoice { Descr = csDescr }.DescrRid;
+            Assert.StartsWith("Inizio muratura", csRid);
+            Assert.Contains(" ... ", csRid);
+            Assert.EndsWith(" blocchi fine.", csRid);
+            Assert.True(csRid.Length < csDescr.Length);
+            string csShort = new string('x', 330);
+            Assert.Equal(csShort, new TarVoice { Descr = csShort }.DescrRid);
+        }
+
+        [Fact]
         public void MeasuresGiveQuantityAndAmount()
         {
             WbsManager cWbsMng = NewPrj(out TarVoice cWall, out _);
