@@ -84,7 +84,12 @@ namespace AnTakeOffData
                         throw (new Exception("Error in SetValue index"));
                     }
             }
-            SetValue(nIndex, varItem.ValueStr.ToString());
+            if (varItem.TypeVar == VarItem.eType.Double)
+                SetValue(nIndex, varItem.ValueDbl.ToString(CultureInfo.InvariantCulture));
+            else if (varItem.TypeVar == VarItem.eType.Int)
+                SetValue(nIndex, varItem.ValueInt.ToString());
+            else
+                SetValue(nIndex, varItem.ValueStr.ToString());
         }
         public void SetValue(int nIndex, string editingValue)
         {

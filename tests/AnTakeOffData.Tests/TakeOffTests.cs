@@ -329,6 +329,39 @@ namespace AnTakeOffData.Tests
         }
 
         [Fact]
+        public void CategoriesAndVariables()
+        {
+            WbsManager cWbsMng = NewPrj(out TarVoice cWall, out _);
+            cWbsMng.AddCat(0, 5, "Strutture", "S");
+            cWbsMng.AddCat(5, 6, "Muri", "M");
+            cWbsMng.AddCat(9, 7, "Orfana", "O");
+            cWbsMng.AddCat(0, 0, "Vuota", "V");
+            Assert.Equal("Muri", cWbsMng.CatItems.Single().CatItems.Single().Name);
+
+            VarItem cStr = cWbsMng.AddVar(0, 10, "L", "Lunghezza", 1);
+            cStr.TypeVar = VarItem.eType.String;
+            cStr.ValueStr = "3";
+            VarItem cDbl = cWbsMng.AddVar(10, 11, "H", "Altezza", 1);
+            cDbl.TypeVar = VarItem.eType.Double;
+            cDbl.ValueDbl = 2.5;
+            VarItem cInt = cWbsMng.AddVar(0, 12, "N", "Numero", 1);
+            cInt.TypeVar = VarItem.eType.Int;
+            cInt.ValueInt = 4;
+            Assert.Same(cDbl, cWbsMng.VarItems[0].VarItems.Single());
+            Assert.Null(cWbsMng.AddVar(99, 13, "X", "Orfana", 1));
+            Assert.Null(cWbsMng.AddVar(0, 0, "Y", "Vuota", 1));
+            Assert.Equal(4, cWbsMng.Log.Count);
+
+            MisItem cMis = cWbsMng.AttachMis(cWall);
+            cMis.SetVar(1, cStr);
+            cMis.SetVar(2, cDbl);
+            cMis.SetVar(3, cInt);
+            Assert.Equal("30.00", cMis.Calc());
+            Assert.Same(cDbl, cMis.MisLU.Var);
+            Assert.Throws<Exception>(() => cMis.SetVar(5, cStr));
+        }
+
+        [Fact]
         public void EntityLinksAndReactors()
         {
             WbsManager cWbsMng = NewPrj(out TarVoice cWall, out _);
