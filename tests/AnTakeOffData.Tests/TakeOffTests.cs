@@ -240,9 +240,7 @@ namespace AnTakeOffData.Tests
 
             Assert.True(cImport.ImportXml(cWbsMng, "prj.xml", cBytes, bAppend: true));
             Assert.Equal(300, cWbsMng.Calc());
-            string csPath = TempFile();
-            File.WriteAllText(csPath, QuantoXml);
-            Assert.True(cImport.ImportXml(cWbsMng, csPath));
+            Assert.True(cImport.ImportXml(cWbsMng, "prj.xml", cBytes));
             Assert.Equal(150, cWbsMng.Calc());
         }
 
