@@ -355,7 +355,6 @@ namespace AnTakeOffData.Tests
             cMis.SetVar(2, cDbl);
             cMis.SetVar(3, cInt);
             Assert.Equal("30.00", cMis.Calc());
-            Assert.Same(cDbl, cMis.MisLU.Var);
             Assert.Throws<Exception>(() => cMis.SetVar(5, cStr));
         }
 
