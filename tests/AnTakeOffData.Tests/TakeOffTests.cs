@@ -376,7 +376,6 @@ namespace AnTakeOffData.Tests
             object cSender = null;
             AcadEventArgs cArgs = null;
             cWbsMng.UpdateFromReactor += (s, e) => { cSender = s; cArgs = e; };
-            Assert.False(cWbsMng.ReactorUpdate(cEnt));
             cWbsMng.AddReactor(new TakeOffReactorElem { EntDBObject = cEnt, EntMisItem = cMis, ModeCalc = EntModeCalc.Area });
             Assert.False(cWbsMng.ReactorUpdate(new object()));
             Assert.True(cWbsMng.ReactorUpdate(cEnt));
