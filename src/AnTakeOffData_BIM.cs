@@ -230,6 +230,7 @@ namespace AnTakeOffData
                 int nCurHandle = NewHandle;
                 foreach (WbsItem wbs in cWbsMngr.WbsItems)
                 {
+                    wbs.Reframe(nCurHandle);
                     foreach (MovItem mov in wbs.MovItems)
                     {
                         mov.Wbs = cCurWbs;

@@ -22,18 +22,18 @@ namespace AnTakeOffData
             }
             try
             {
+                XmlDocument xDoc = new XmlDocument();
+                MemoryStream mStream = new MemoryStream(cFile);
+                xDoc.Load(mStream);
                 if (bAppend == false)
                 {
                     cWbsMng.WbsItems.Clear();
                     cWbsMng.EDP.Clear();
                 }
-                XmlDocument xDoc = new XmlDocument();
-                MemoryStream mStream = new MemoryStream(cFile);
-                xDoc.Load(mStream);
                 cWbsMng.Log.Clear();
                 LoadChildNodes(cWbsMng, xDoc, out int nNewHandle);
                 cWbsMng.Calc();
-                cWbsMng.NewHandle = nNewHandle;
+                cWbsMng.NewHandle = bAppend ? Math.Max(cWbsMng.NewHandle - 1, nNewHandle) : nNewHandle;
                 return true;
             }
             catch (Exception ex)
@@ -57,16 +57,16 @@ namespace AnTakeOffData
             }
             try
             {
+                XmlDocument xDoc = new XmlDocument();
+                xDoc.Load(csFileName);
                 if (bAppend == false)
                 {
                     cWbsMng.WbsItems.Clear();
                     cWbsMng.EDP.Clear();
                 }
-                XmlDocument xDoc = new XmlDocument();
-                xDoc.Load(csFileName);
                 LoadChildNodes(cWbsMng, xDoc, out int nNewHandle);
                 cWbsMng.Calc();
-                cWbsMng.NewHandle = nNewHandle;
+                cWbsMng.NewHandle = bAppend ? Math.Max(cWbsMng.NewHandle - 1, nNewHandle) : nNewHandle;
                 return true;
             }
             catch (Exception ex)
@@ -79,6 +79,7 @@ namespace AnTakeOffData
         private void LoadChildNodes(WbsManager cWbsMng, XmlDocument xDoc, out int nNewHandle)
         { 
             nNewHandle = 0;
+            int nMaxHandle = 0;
             bool bPrint = false;
             string csDescr = string.Empty, csTarArt = string.Empty, csDescrBig = string.Empty, csWbspMrm = string.Empty;
             int nIDp = 0;
@@ -133,6 +134,7 @@ namespace AnTakeOffData
                                 XmlAttribute cAttrVars = cVars.Attributes["ID"];
                                 if (cAttrVars != null)
                                     nNewHandle = Convert.ToInt32(cAttrVars.Value);
+                                nMaxHandle = Math.Max(nMaxHandle, nNewHandle);
                                 cAttrVars = cVars.Attributes["IDP"];
                                 if (cAttrVars != null)
                                     nIDp = Convert.ToInt32(cAttrVars.Value);
@@ -208,6 +210,7 @@ namespace AnTakeOffData
                                 XmlAttribute cAttrPrg = cWbs.Attributes["ID"];
                                 if (cAttrPrg != null)
                                     nNewHandle = Convert.ToInt32(cAttrPrg.Value);
+                                nMaxHandle = Math.Max(nMaxHandle, nNewHandle);
 
                                 cAttrPrg = cWbs.Attributes["IDP"];
                                 if (cAttrPrg != null)
@@ -243,6 +246,7 @@ namespace AnTakeOffData
                                 XmlAttribute cAttrPrg = cEdp.Attributes["ID"];
                                 if (cAttrPrg != null)
                                     nNewHandle = Convert.ToInt32(cAttrPrg.Value);
+                                nMaxHandle = Math.Max(nMaxHandle, nNewHandle);
 
                                 foreach (XmlNode cEdpPivot in cEdp.ChildNodes)
                                 {
@@ -282,6 +286,7 @@ namespace AnTakeOffData
                                 if (cAttrPrg != null)
                                 {
                                     nNewHandle = Convert.ToInt32(cAttrPrg.Value);
+                                    nMaxHandle = Math.Max(nMaxHandle, nNewHandle);
                                     cMovItem = new MovItem(nNewHandle);
                                 }
 
@@ -406,6 +411,7 @@ namespace AnTakeOffData
                     }
                 }
             }
+            nNewHandle = nMaxHandle;
         }
     }
 }

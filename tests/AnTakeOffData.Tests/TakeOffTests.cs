@@ -198,6 +198,7 @@ namespace AnTakeOffData.Tests
             WbsManager cWbsMng = NewPrj(out TarVoice cWall, out TarVoice cPaint);
             Measure(cWbsMng, cWall, "2", "3.5*2");
             Measure(cWbsMng, cPaint, "10");
+            cWbsMng.AddWbs(cWbsMng.CurWbs, "Lotto 2");
             cWbsMng.Calc();
             string csPath = TempFile();
             Assert.True(Export.Save(cWbsMng, csPath));
@@ -207,6 +208,10 @@ namespace AnTakeOffData.Tests
             Assert.Equal(205, cRead.Calc());
             Assert.Equal(new[] { "A.01", "B.02" }, cRead.EDP.Select(o => o.Code));
             Assert.Equal("3.5*2", cRead.GetWbs(2).MovItems[0].Measures[0].LU);
+            Assert.Null(cRead.GetWbs(cRead.NewHandle));
+            Measure(cWbsMng, cPaint, "1");
+            Assert.True(new Import().ImportXml(cWbsMng, csPath, bAppend: true));
+            Assert.Null(cWbsMng.CurWbs.MovItems.Find(o => o.ID == cWbsMng.NewHandle));
 
             Assert.False(Export.Save(cWbsMng, Path.Combine(csPath, "missing", "out.xml")));
             Assert.False(string.IsNullOrEmpty(Export.LastError));
@@ -254,10 +259,13 @@ namespace AnTakeOffData.Tests
             Assert.False(cImport.ImportXml(new WbsManager(), "", cBytes));
             Assert.Equal("Invalid File name", cImport.LastError);
             Assert.False(cImport.ImportXml(new WbsManager(), "", false));
-            Assert.False(cImport.ImportXml(new WbsManager(), "prj.xml", Encoding.UTF8.GetBytes("not xml")));
+            WbsManager cKept = NewPrj(out _, out _);
+            Assert.False(cImport.ImportXml(cKept, "prj.xml", Encoding.UTF8.GetBytes("not xml")));
             string csPath = TempFile();
             File.WriteAllText(csPath, "not xml");
-            Assert.False(cImport.ImportXml(new WbsManager(), csPath));
+            Assert.False(cImport.ImportXml(cKept, csPath));
+            Assert.Equal(2, cKept.WbsItems.Count);
+            Assert.Equal(2, cKept.EDP.Count);
         }
 
         [Fact]
@@ -307,6 +315,7 @@ namespace AnTakeOffData.Tests
             Assert.True(cModMng.MergeModule("Modulo A", cModMng.CurWbs, PricedPrj()));
             ModuleItem cModule = cModMng.CurWbs.GetModule("Modulo A");
             Assert.Equal(2, cModule.MovItems.Count);
+            Assert.Equal(4, cModMng.CurWbs.MovItems.Select(o => o.ID).Distinct().Count());
             Assert.All(cModule.MovItems, o => Assert.Same(cModMng.CurWbs, o.Wbs));
             Assert.Equal(540, cModMng.Calc());
             Assert.Equal(540, cModMng.EDPItems.Sum(o => o.Importo));
