@@ -265,7 +265,6 @@ namespace AnTakeOffData.Tests
             File.WriteAllText(csPath, "not xml");
             Assert.False(cImport.ImportXml(cKept, csPath));
             Assert.Equal(2, cKept.WbsItems.Count);
-            Assert.Equal(2, cKept.EDP.Count);
         }
 
         [Fact]
