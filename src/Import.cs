@@ -81,7 +81,7 @@ namespace AnTakeOffData
             nNewHandle = 0;
             int nMaxHandle = 0;
             bool bPrint = false;
-            string csDescr = string.Empty, csTarArt = string.Empty, csDescrBig = string.Empty, csWbspMrm = string.Empty;
+            string csDescr = string.Empty, csTarArt = string.Empty, csDescrBig = string.Empty, csTarUM = string.Empty;
             int nIDp = 0;
             double dPrice = 0;
 
@@ -126,7 +126,7 @@ namespace AnTakeOffData
 
                         foreach (XmlNode cVars in cNode.ChildNodes)
                         {
-                            int nValueInt = 0, nIDDbase = 0, nCls=0;
+                            int nValueInt = 0, nValueType = 0, nCls=0;
                             string csDescrvar = string.Empty, csNamevar = string.Empty, csValuestr =string.Empty;
                             double dValueDouble = 0;
                             if (cVars.Name == "PrjVar")
@@ -153,20 +153,20 @@ namespace AnTakeOffData
                                     {
                                         cAttrVars = cVarsPivot.Attributes["Type"];
                                         if (cAttrVars != null)
-                                            nIDDbase = Convert.ToInt32(cAttrVars.Value);
-                                        if (nIDDbase == 5)
+                                            nValueType = Convert.ToInt32(cAttrVars.Value);
+                                        if (nValueType == 5)
                                         {
                                             cAttrVars = cVarsPivot.Attributes["Val"];
                                             if (cAttrVars != null)
                                                 dValueDouble = double.Parse(cAttrVars.Value, CultureInfo.InvariantCulture);
                                         }
-                                        else if (nIDDbase == 1)
+                                        else if (nValueType == 1)
                                         {
                                             cAttrVars = cVarsPivot.Attributes["Val"];
                                             if (cAttrVars != null)
                                                 csValuestr = cAttrVars.Value;
                                         }
-                                        else if (nIDDbase == 3)
+                                        else if (nValueType == 3)
                                         {
                                             cAttrVars = cVarsPivot.Attributes["Val"];
                                             if (cAttrVars != null)
@@ -177,21 +177,21 @@ namespace AnTakeOffData
 
                                 }
 
-                                VarItem ecord = cWbsMng.AddVar(nIDp,nNewHandle, csDescrvar, csNamevar, nCls);
-                                if (nIDDbase == 5)
+                                VarItem cVarItem = cWbsMng.AddVar(nIDp,nNewHandle, csDescrvar, csNamevar, nCls);
+                                if (nValueType == 5)
                                 {
-                                    ecord.ValueDbl = dValueDouble;
-                                    ecord.TypeVar = VarItem.eType.Double;
+                                    cVarItem.ValueDbl = dValueDouble;
+                                    cVarItem.TypeVar = VarItem.eType.Double;
                                 }
-                                else if (nIDDbase == 1)
+                                else if (nValueType == 1)
                                 {
-                                    ecord.ValueStr = csValuestr;
-                                    ecord.TypeVar = VarItem.eType.String;
+                                    cVarItem.ValueStr = csValuestr;
+                                    cVarItem.TypeVar = VarItem.eType.String;
                                 }
-                                else if (nIDDbase == 3)
+                                else if (nValueType == 3)
                                 {
-                                    ecord.ValueInt = nValueInt;
-                                    ecord.TypeVar = VarItem.eType.Int;
+                                    cVarItem.ValueInt = nValueInt;
+                                    cVarItem.TypeVar = VarItem.eType.Int;
                                 }
                                 else
                                 {
@@ -253,7 +253,7 @@ namespace AnTakeOffData
                                     if (cEdpPivot.Name == "TarEDP")
                                         csTarArt = cEdpPivot.InnerText;
                                     else if (cEdpPivot.Name == "TarUM")
-                                        csWbspMrm = cEdpPivot.InnerText;
+                                        csTarUM = cEdpPivot.InnerText;
                                     else if (cEdpPivot.Name == "Descr")
                                         csDescrBig = cEdpPivot.InnerText;
                                     else if (cEdpPivot.Name == "Price")
@@ -262,7 +262,7 @@ namespace AnTakeOffData
                                 TarVoice cEdpItem = cWbsMng.GetEDP(csTarArt);
                                 if (cEdpItem == null)
                                 {
-                                    cEdpItem = new TarVoice { Code = csTarArt, Descr = csDescrBig, ID = nNewHandle, Price = dPrice, UM = csWbspMrm, Voice=1 };
+                                    cEdpItem = new TarVoice { Code = csTarArt, Descr = csDescrBig, ID = nNewHandle, Price = dPrice, UM = csTarUM, Voice=1 };
                                     cWbsMng.EDP.Add(cEdpItem);
                                 }
                             }
