@@ -321,23 +321,23 @@ namespace AnTakeOffData
 
                 if (nIDP == 0)
                 {
-                    VarItem cNewCat = new VarItem(nIDP, nID, csVarName, csVarDescr, nClass);
-                    VarItems.Add(cNewCat);
-                    return cNewCat;
+                    VarItem cNewVar = new VarItem(nIDP, nID, csVarName, csVarDescr, nClass);
+                    VarItems.Add(cNewVar);
+                    return cNewVar;
                 }
                 else
                 {
-                    VarItem cParentCat = VarItems.Find(o => o.ID == nIDP);
-                    if (cParentCat == null)
+                    VarItem cParentVar = VarItems.Find(o => o.ID == nIDP);
+                    if (cParentVar == null)
                     {
                         Log.Add("Failed to find Var Parent " + nIDP);
                         return null;
                     }
                     else
                     {
-                        VarItem cNewCat = new VarItem(nIDP, nID, csVarName, csVarDescr, nClass);
-                        cParentCat.VarItems.Add(cNewCat);
-                        return cNewCat;
+                        VarItem cNewVar = new VarItem(nIDP, nID, csVarName, csVarDescr, nClass);
+                        cParentVar.VarItems.Add(cNewVar);
+                        return cNewVar;
                     }
                 }
             }
