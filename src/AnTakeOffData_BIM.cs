@@ -555,10 +555,10 @@ namespace AnTakeOffData
                 {
                     s = s.Substring(0, 200);
                     int at = s.LastIndexOf(' ');
-                    string str_ = Descr.Substring(i - 130, 130);
-                    int at_ = str_.IndexOf(' ');
-                    str_ = str_.Substring(at_ + 1);
-                    return s.Substring(0, at) + " ... " + str_;
+                    string csTail = Descr.Substring(i - 130, 130);
+                    int atTail = csTail.IndexOf(' ');
+                    csTail = csTail.Substring(atTail + 1);
+                    return s.Substring(0, at) + " ... " + csTail;
                 }
 
                 return Descr;
