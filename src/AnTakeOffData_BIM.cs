@@ -1,12 +1,7 @@
 using System;
 using Newtonsoft.Json;
-using System.Collections;
 using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Reflection.Emit;
 using System.ComponentModel.DataAnnotations;
-using System.Security.AccessControl;
 
 namespace AnTakeOffData
 {
