@@ -80,14 +80,14 @@ namespace AnTakeOffData
             return false;
         }
 
-        public void UpdateBlocks(int nCount, nint oldIdPtr)
+        public void UpdateBlocks(int nCount, IntPtr oldIdPtr)
         {
             foreach (MisItem misItem in Measures)
             {
                 misItem.UpdateBlocks(nCount, oldIdPtr);
             }
         }
-        public void EraseBlocks(nint nPtr)
+        public void EraseBlocks(IntPtr nPtr)
         {
             foreach (MisItem misItem in Measures)
             {
