@@ -11,9 +11,7 @@ namespace AnTakeOffData
         public static WbsManager LoadFromFile(string csFile)
         {
             string content = System.IO.File.ReadAllText(csFile);
-            WbsManager item = JsonConvert.DeserializeObject<WbsManager>(content);
-
-            return item;
+            return JsonConvert.DeserializeObject<WbsManager>(content);
         }
 
 

@@ -12,7 +12,7 @@ namespace AnTakeOffData
             {
                 XmlDocument xDoc = new XmlDocument();
                 XmlDeclaration xDecl = xDoc.CreateXmlDeclaration("1.0", "ISO-8859-1", null);
-                XmlElement xRoot = (XmlElement)xDoc.CreateElement("QuantoDocument");
+                XmlElement xRoot = xDoc.CreateElement("QuantoDocument");
 
                 xDoc.InsertBefore(xDecl, xDoc.DocumentElement);
                 xDoc.AppendChild(xRoot);

@@ -222,7 +222,7 @@ namespace AnTakeOffData
                                     if (cWbsPivot.Name == "Descr")
                                         csDescr = cWbsPivot.InnerText;
                                     else if (cWbsPivot.Name == "Print")
-                                        bPrint = cWbsPivot.InnerText == "1" ? true : false;
+                                        bPrint = cWbsPivot.InnerText == "1";
                                     else if (cWbsPivot.Name == "Value")
                                         dPrice = double.Parse(cWbsPivot.InnerText, CultureInfo.InvariantCulture);
                                 }
